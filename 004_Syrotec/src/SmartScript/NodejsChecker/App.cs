@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Security.Policy;
+
+namespace SmartScript.NodejsChecker
+{
+	public partial class App : Application
+	{
+
+	}
+}

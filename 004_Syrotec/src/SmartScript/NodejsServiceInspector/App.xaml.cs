@@ -1,0 +1,10 @@
+namespace SmartScript.NodejsServiceInspector
+{
+    using System.Windows;
+
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application {
+    }
+}
