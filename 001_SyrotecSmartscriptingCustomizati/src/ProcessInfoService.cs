@@ -27,10 +27,10 @@ namespace Syrotec.Smartscripting.Customization.Sdk.AuthorizationChecker
         #region Properties
 
         /// <summary>
-        /// Established connections are fetched once per instance and reused by every lookup that
+        /// Active connections are fetched once per instance and reused by every lookup that
         /// follows.
         /// </summary>
-        private IEnumerable<IActiveConnectionData> ActiveConnections => _activeConnections ?? (_activeConnections = ConnectionHelper.ConnectionHelper.RetrieveLocalServerConnections(ConnectionType.Established, true));
+        private IEnumerable<IActiveConnectionData> ActiveConnections => _activeConnections ?? (_activeConnections = ConnectionHelper.ConnectionHelper.RetrieveLocalServerConnections(ConnectionType.All, true));
         
         /// <summary>
         /// Cached on first use; the null-coalescing assignment means a null owner is fetched again
@@ -124,7 +124,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.AuthorizationChecker
             var sameProcessOwners = CompareProcessOwners(processId);
             var serverResults = sameProcessOwners
                 ? new ServerAuthResponse {ServerFound = true}
-                : RetrieveLocalServerData(ConnectionData.ProcessId, processId);
+                : RetrieveLocalServerData(ConnectionData.Process, processId);
 
             // Nulls are dropped, so unset ports, owners and messages are absent from the JSON
             // rather than null.
@@ -136,7 +136,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.AuthorizationChecker
 
         private string CheckAccessByPort(int portCaller)
         {
-            var serverResults = RetrieveLocalServerData(ConnectionData.PortCaller, portCaller);
+            var serverResults = RetrieveLocalServerData(ConnectionData.Port, portCaller);
 
             return JsonConvert.SerializeObject(serverResults, Formatting.None, new JsonSerializerSettings
             {

@@ -229,7 +229,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
 
         private static bool IsValidConnectionData(int localAddressPort, int foreignAddressPort, int processId, ConnectionData data, int filterValue)
         {
-            if (data.Equals(ConnectionData.All) && (localAddressPort != filterValue) && (foreignAddressPort != filterValue)) return false;
+            if (data.Equals(ConnectionData.Port) && (localAddressPort != filterValue) && (foreignAddressPort != filterValue)) return false;
             if (data == ConnectionData.Process && (processId != filterValue)) return false;
             return true;
         }
