@@ -150,7 +150,8 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 					int instancesCount = localServerPorts.Count() / 2;
 					string localServerPortsAsString = FormatIntoString(localServerPorts);
 
-					string ownerDecrypted = EncryptionHelper.Decrypt(owner);
+					// A closed connection left on a server port (TIME_WAIT, process id 0) has no owner to decrypt.
+					string ownerDecrypted = string.IsNullOrEmpty(owner) ? owner : EncryptionHelper.Decrypt(owner);
 					list.Add(new TestElement(string.Format("SmartScripting Bridge for {0} ({1}): instance(s) {2} - ports {3} ", ownerDecrypted, owner, instancesCount, localServerPortsAsString), true));
 				}
 			}
