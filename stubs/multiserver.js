@@ -15,6 +15,8 @@ if (!fs.existsSync(path.join(certDir, 'cert.pem'))) {
     fs.mkdirSync(certDir, { recursive: true });
     execFileSync('openssl', ['req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '365', '-subj', '/CN=localhost',
         '-keyout', path.join(certDir, 'key.pem'), '-out', path.join(certDir, 'cert.pem')], { stdio: 'ignore' });
+    // Every user's bridge runs from this one folder and reads the same certificate.
+    fs.chmodSync(path.join(certDir, 'key.pem'), 0o644);
 }
 const tls = { key: fs.readFileSync(path.join(certDir, 'key.pem')), cert: fs.readFileSync(path.join(certDir, 'cert.pem')) };
 
@@ -61,7 +63,6 @@ async function start() {
     for (let i = 0; i <= config.MaxAttempts; i++) {
         const servers = await Promise.allSettled([listen(config.WaSecoStartingPort + i), listen(config.SecoWaStartingPort + i)]);
         if (servers.every(s => s.status === 'fulfilled')) {
-            console.log(`SmartScripting Bridge listening on ${config.WaSecoStartingPort + i} and ${config.SecoWaStartingPort + i}`);
             return;
         }
         servers.filter(s => s.status === 'fulfilled').forEach(s => s.value.close());
