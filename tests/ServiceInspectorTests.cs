@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model;
 using Xunit;
@@ -13,24 +14,36 @@ namespace Backend.Tests
         private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         private const string Scripts = @"SOFTWARE\Syrotec\SmartScript\";
 
+        /// <summary>
+        /// Closing the key writes it out to Mono's registry, where the inspector's own reads find it.
+        /// </summary>
+        private static void SetValue(string key, string name, string value)
+        {
+            using (var registryKey = Registry.LocalMachine.CreateSubKey(key))
+            {
+                registryKey.SetValue(name, value);
+            }
+        }
+
         [Fact]
         public void Run_tests_gives_the_failed_and_passed_lines()
         {
             var started = new List<Process>();
             var workingDirectory = Environment.CurrentDirectory;
-            Registry.LocalMachine.CreateSubKey(Uninstall + "BackendTestNode").SetValue("DisplayName", "Node.js");
-            Registry.LocalMachine.CreateSubKey(Uninstall + "BackendTestBridge").SetValue("DisplayName", "Contoso SmartScripting Bridge");
-            var good = Registry.LocalMachine.CreateSubKey(Scripts + "BackendTestGood");
-            good.SetValue("Path", @"C:\Scripts\good");
-            good.SetValue("Version", "1.0");
-            Registry.LocalMachine.CreateSubKey(Scripts + "BackendTestBad").SetValue("Path", @"C:\Scripts\bad");
+            SetValue(Uninstall + "BackendTestNode", "DisplayName", "Node.js");
+            SetValue(Uninstall + "BackendTestBridge", "DisplayName", "Contoso SmartScripting Bridge");
+            SetValue(Scripts + "BackendTestGood", "Path", @"C:\Scripts\good");
+            SetValue(Scripts + "BackendTestGood", "Version", "1.0");
+            SetValue(Scripts + "BackendTestBad", "Path", @"C:\Scripts\bad");
             try
             {
                 var port = Package.StartBridge(null, started);
                 Environment.CurrentDirectory = Package.Folder;
 
+                // Opening the inspector runs the tests in the background; Mono's registry is not
+                // safe for a second run at the same time.
                 var service = new TestService();
-                service.RunTests();
+                Assert.True(SpinWait.SpinUntil(() => service.TestElements != null, 60000));
                 var passed = service.TestElements.Where(t => t.Status).Select(t => t.Description).ToList();
                 var failed = service.TestElements.Where(t => !t.Status).Select(t => t.Description.ToLower()).ToList();
 
