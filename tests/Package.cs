@@ -56,21 +56,16 @@ namespace Backend.Tests
         }
 
         /// <summary>
-        /// Runs a program under Mono to its end and gives what it wrote to stdout.
+        /// Runs the checker to its end and gives what it wrote to stdout.
         /// </summary>
-        public static string Run(string user, string program, params string[] args)
+        public static string Check(params string[] args)
         {
-            using (var process = Start(user, "mono", new[] { program }.Concat(args).ToArray()))
+            using (var process = Start(null, "mono", new[] { Checker }.Concat(args).ToArray()))
             {
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return output;
             }
-        }
-
-        public static string Check(params string[] args)
-        {
-            return Run(null, Checker, args);
         }
 
         /// <summary>
