@@ -61,6 +61,11 @@ namespace Backend.Tests
 
             started[0].WaitForExit();
             Assert.False(ConnectionHelper.CheckLocalServerIsAlive("localhost:" + secoWaPort));
+
+            // This process's owner is cached by now, and still the stopped server is not alive.
+            bool serverIsAlive;
+            ConnectionHelper.GetProcessOwnerFromServer(secoWaPort, out serverIsAlive);
+            Assert.False(serverIsAlive);
         }
 
         [Fact]

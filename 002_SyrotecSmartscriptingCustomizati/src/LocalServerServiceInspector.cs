@@ -117,9 +117,8 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
                     var formData = new NameValueCollection { { "processId", processId.ToString() } };
                     // UploadValues sends a POST with the form body, for example "processId=1234".
                     var resultBytes = client.UploadValues(sURL, formData);
-                    // Decodes with the machine's default ANSI code page, not with the charset in
-                    // the response.
-                    var response = Encoding.Default.GetString(resultBytes);
+                    // The server replies in UTF-8.
+                    var response = Encoding.UTF8.GetString(resultBytes);
 
                     // The retrieved JSon could contains the properties "status" in case of success operation and "message" in case of error one 
                     if (ContainsIgnoringCase(response, "status"))

@@ -5,6 +5,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
     using log4net;
     using System.Text;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
@@ -22,7 +23,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
         /// <summary>
         /// Define a dictionary to stores previous results about process owners. Invoke the RetrieveProcessOwner function will avoid recalculate process owner per process id
         /// </summary>
-        private static readonly IDictionary<int, string> ProcessOwners = new Dictionary<int, string>();
+        private static readonly IDictionary<int, string> ProcessOwners = new ConcurrentDictionary<int, string>();
 
         /// <summary>
         /// Defines the dictionary locker
@@ -56,11 +57,13 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
             // AddProcessOwner keeps only the first result.
             if (!ProcessOwners.ContainsKey(processId))
             {
-                AddProcessOwner(processId, RetrieveProcessOwner(processId));
+                var processOwner = RetrieveProcessOwner(processId);
+
+                // Empty results are not cached, so a failed lookup is tried again on the next call.
+                if (string.IsNullOrEmpty(processOwner)) return processOwner;
+                AddProcessOwner(processId, processOwner);
             }
 
-            // Empty results are cached too, so a failed lookup is never retried for that process
-            // id.
             return ProcessOwners[processId];
         }
 
@@ -200,10 +203,10 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
         /// <returns>the process owner</returns>
         public static string GetProcessOwnerFromServer(int processId, int localAddressPort, out bool serverIsAlive)
         {
-            // A cached owner is treated as proof that the server is alive without contacting it.
+            // A cached owner is returned, but the server is still asked whether it is alive.
             if (ProcessOwners.ContainsKey(processId))
             {
-                serverIsAlive = true;
+                serverIsAlive = LocalServerServiceInspector.CheckLocalServerIsAlive("localhost:" + localAddressPort);
                 return ProcessOwners[processId];
             }
 
@@ -239,19 +242,24 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
 
             // The id is an int, so building the query by concatenation cannot inject text.
             var finalQuery = "Select * From Win32_Process Where ProcessID = " + processId;
-            var searcher = new ManagementObjectSearcher(finalQuery);
-            var processList = searcher.Get();
-            foreach (ManagementObject process in processList)
+            using (var searcher = new ManagementObjectSearcher(finalQuery))
+            using (var processList = searcher.Get())
             {
-                var oArgs = new object[] { string.Empty, string.Empty };
-                // GetOwner fills the argument array with the user name at index 0 and the domain
-                // at index 1; a return of 0 means success.
-                var returnVal = process.InvokeMethod("GetOwner", oArgs);
-                int value;
-                if (returnVal != null && !string.IsNullOrEmpty(returnVal.ToString()) && int.TryParse(returnVal.ToString(), out value) && value == 0)
+                foreach (ManagementObject process in processList)
                 {
-                    processOwner = oArgs[1] + "\\" + oArgs[0];
-                    break;
+                    using (process)
+                    {
+                        var oArgs = new object[] { string.Empty, string.Empty };
+                        // GetOwner fills the argument array with the user name at index 0 and the domain
+                        // at index 1; a return of 0 means success.
+                        var returnVal = process.InvokeMethod("GetOwner", oArgs);
+                        int value;
+                        if (returnVal != null && !string.IsNullOrEmpty(returnVal.ToString()) && int.TryParse(returnVal.ToString(), out value) && value == 0)
+                        {
+                            processOwner = oArgs[1] + "\\" + oArgs[0];
+                            break;
+                        }
+                    }
                 }
             }
 

@@ -1,11 +1,12 @@
 // Stand-in for WMI (System.Management), used off Windows only: a Win32_Process whose GetOwner
 // reads the process's real user id from /proc and its name from /etc/passwd.
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 
 namespace System.Management
 {
-    public class ManagementObject
+    public class ManagementObject : Component
     {
         private readonly int _processId;
 
