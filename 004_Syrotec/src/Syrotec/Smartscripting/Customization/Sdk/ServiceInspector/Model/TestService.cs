@@ -18,9 +18,9 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 
 		private IEnumerable<TestElement> _testElements;
 		/// <summary>
-		/// The worker is static, so every TestService instance shares it.
+		/// Each TestService instance has its own worker, so only its own tests run on it.
 		/// </summary>
-		private static readonly BackgroundWorker Worker = new BackgroundWorker();
+		private readonly BackgroundWorker Worker = new BackgroundWorker();
 
 		#endregion
 
@@ -33,8 +33,10 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 			// The first run happens off the UI thread so building the view model does not wait for
 			// the registry and process scans.
 			Worker.DoWork += (param0, param1) => this.RunTests();
+			// A check that throws ends the run; its error is shown as a failed test.
+			Worker.RunWorkerCompleted += (param0, param1) => { if (param1.Error != null) TestElements = new[] { new TestElement(param1.Error.Message, false) }; };
 
-			// If the shared worker is already busy, no second background run starts here.
+			// If the worker is already busy, no second background run starts here.
 			if (!Worker.IsBusy)
 			{
 				Worker.RunWorkerAsync();
