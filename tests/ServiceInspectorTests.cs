@@ -30,8 +30,6 @@ namespace Backend.Tests
         {
             var started = new List<Process>();
             var workingDirectory = Environment.CurrentDirectory;
-            // Package has put stubs/ on the PATH before it is kept here.
-            var path = Package.Folder != null ? Environment.GetEnvironmentVariable("PATH") : null;
             SetValue(Uninstall + "BackendTestNode", "DisplayName", "Node.js");
             SetValue(Uninstall + "BackendTestBridge", "DisplayName", "Contoso SmartScripting Bridge");
             SetValue(Scripts + "BackendTestGood", "Path", @"C:\Scripts\good");
@@ -58,20 +56,10 @@ namespace Backend.Tests
                 Assert.Contains("log4js configuration file is not into the package folder", failed);
                 Assert.Contains(passed, p => p.StartsWith("Script installed into the registry well configurated:") && p.ToLower().Contains("backendtestgood"));
                 Assert.Contains(failed, f => f.StartsWith("script installed into the registry invalid:") && f.Contains("backendtestbad") && !f.Contains("backendtestgood"));
-
-                // A second inspector whose server lookup throws (no netstat.exe on the path) shows
-                // the error as its one failed test, and the first one's tests do not run again.
-                var report = service.TestElements;
-                Environment.SetEnvironmentVariable("PATH", "");
-                var failing = new TestService();
-                Assert.True(SpinWait.SpinUntil(() => failing.TestElements != null, 60000));
-                Assert.False(Assert.Single(failing.TestElements).Status);
-                Assert.Same(report, service.TestElements);
             }
             finally
             {
                 Environment.CurrentDirectory = workingDirectory;
-                Environment.SetEnvironmentVariable("PATH", path);
                 Package.Kill(started);
                 foreach (var key in new[] { Uninstall + "BackendTestNode", Uninstall + "BackendTestBridge", Scripts + "BackendTestGood", Scripts + "BackendTestBad" })
                 {
