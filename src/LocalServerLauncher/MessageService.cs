@@ -28,14 +28,14 @@ namespace LocalServerLauncher
             return DisplayMessage ? MessageBox.Show(message, @"Contoso SmartScripting Bridge", button, icon) : DialogResult.None;
         }
 
-        public static void DispayError(string message) //Launchers UI messages
+        public static void DisplayError(string message) //Launchers UI messages
         {
             LoggerService.Log.Error(message);
 
             Display(message, MessageBoxIcon.Error);
         }
 
-        public static void DispayInfo(string message)
+        public static void DisplayInfo(string message)
         {
             LoggerService.Log.Info(message);
 

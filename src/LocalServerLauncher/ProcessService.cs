@@ -34,7 +34,7 @@ namespace LocalServerLauncher
             }
             catch (Exception e)
             {
-                MessageService.DispayError(e.Message);             
+                MessageService.DisplayError(e.Message);             
             }
         }
 
@@ -59,17 +59,17 @@ namespace LocalServerLauncher
                     ExecuteCommand("node", "multiserver.js", false);
 
                     string message = _countLocalServerInstances <= 0 ? "Service started successfully" : "Service restarted successfully";
-                    MessageService.DispayInfo(message);
+                    MessageService.DisplayInfo(message);
                 }
                 else
                 {
-                    MessageService.DispayError("Service cannot be started, see log files.");
+                    MessageService.DisplayError("Service cannot be started, see log files.");
                     MessageService.LogError("The Contoso SmartScripting Bridge script was not found");
                 }
             }
             catch (Exception e)
             {
-                MessageService.DispayError("Service cannot be started, see log files.");
+                MessageService.DisplayError("Service cannot be started, see log files.");
                 MessageService.LogError(e.Message);
             }
         }

@@ -25,7 +25,7 @@ namespace LocalServerLauncher
                 }
                 else
                 {
-                    MessageService.DispayError("Only one instance of SmartScripting Bridge Launcher is allowed.");
+                    MessageService.DisplayError("Only one instance of SmartScripting Bridge Launcher is allowed.");
                 }
             }
         }
