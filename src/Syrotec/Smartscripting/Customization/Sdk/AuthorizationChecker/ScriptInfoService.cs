@@ -16,39 +16,39 @@ namespace Syrotec.Smartscripting.Customization.Sdk.AuthorizationChecker
 
         public string GetScripts()
         {
-            var scripts = GetRegistyKeys(ConnectionHelper.ConnectionHelper.GetLocalServerConfiguration().RegistryPath);
+            var scripts = GetRegistryKeys(ConnectionHelper.ConnectionHelper.GetLocalServerConfiguration().RegistryPath);
             var jsonResult = JsonConvert.SerializeObject(scripts);
 
             LoggerService.LogDebug("GetScripts result: " + jsonResult);
             return jsonResult;
         }
 
-        private IEnumerable<Script> GetRegistyKeys(string registryPath)
+        private IEnumerable<Script> GetRegistryKeys(string registryPath)
         {
             LoggerService.LogDebug("Retrieve scripts from registry");
             IList<Script> result = new List<Script>();
 
             // Both the 32-bit redirected view and the native view are read; a script registered in
             // both appears twice.
-            var registryBasePathes = new[] {@"SOFTWARE\Wow6432Node", "SOFTWARE"};
-            foreach (var registryBasePath in registryBasePathes)
+            var registryBasePaths = new[] {@"SOFTWARE\Wow6432Node", "SOFTWARE"};
+            foreach (var registryBasePath in registryBasePaths)
             {
                 var path = Path.Combine(registryBasePath, registryPath);
-                using (var rk = Registry.LocalMachine.OpenSubKey(path))
+                using (var registryKey = Registry.LocalMachine.OpenSubKey(path))
                 {
                     // Missing base keys are skipped, so an absent path gives an empty JSON array
                     // rather than an error.
-                    if (rk == null)
+                    if (registryKey == null)
                     {
                         continue;
                     }
 
-                    foreach (var key in rk.GetSubKeyNames())
+                    foreach (var key in registryKey.GetSubKeyNames())
                     {
                         var registrySubPath = Path.Combine(path, key);
-                        using (var rk1 = Registry.LocalMachine.OpenSubKey(registrySubPath))
+                        using (var scriptKey = Registry.LocalMachine.OpenSubKey(registrySubPath))
                         {
-                            if (rk1 == null)
+                            if (scriptKey == null)
                             {
                                 continue;
                             }
@@ -57,11 +57,11 @@ namespace Syrotec.Smartscripting.Customization.Sdk.AuthorizationChecker
                             result.Add(new Script
                             {
                                 Name = key,
-                                Path = rk1.GetValue("Path") as string,
-                                Version = rk1.GetValue("Version") as string
+                                Path = scriptKey.GetValue("Path") as string,
+                                Version = scriptKey.GetValue("Version") as string
                             });
 
-                            LoggerService.LogDebug($"Script: {key} - Path: {rk1.GetValue("Path") as string} - Version: {rk1.GetValue("Version") as string}");
+                            LoggerService.LogDebug($"Script: {key} - Path: {scriptKey.GetValue("Path") as string} - Version: {scriptKey.GetValue("Version") as string}");
                         }
                     }
                 }
