@@ -20,7 +20,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 		/// <summary>
 		/// Each TestService instance has its own worker, so only its own tests run on it.
 		/// </summary>
-		private readonly BackgroundWorker Worker = new BackgroundWorker();
+		private readonly BackgroundWorker _worker = new BackgroundWorker();
 
 		#endregion
 
@@ -29,17 +29,17 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 		/// </summary>
 		public TestService()
 		{
-			Worker.WorkerSupportsCancellation = true;
+			_worker.WorkerSupportsCancellation = true;
 			// The first run happens off the UI thread so building the view model does not wait for
 			// the registry and process scans.
-			Worker.DoWork += (param0, param1) => this.RunTests();
+			_worker.DoWork += (sender, e) => this.RunTests();
 			// A check that throws ends the run; its error is shown as a failed test.
-			Worker.RunWorkerCompleted += (param0, param1) => { if (param1.Error != null) TestElements = new[] { new TestElement(param1.Error.Message, false) }; };
+			_worker.RunWorkerCompleted += (sender, e) => { if (e.Error != null) TestElements = new[] { new TestElement(e.Error.Message, false) }; };
 
 			// If the worker is already busy, no second background run starts here.
-			if (!Worker.IsBusy)
+			if (!_worker.IsBusy)
 			{
-				Worker.RunWorkerAsync();
+				_worker.RunWorkerAsync();
 			}
 		}
 
@@ -72,7 +72,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 			list.AddRange(CheckBridge(currentUserLocalServers));
 			list.AddRange(CheckBridgeRunningInstances(currentUserLocalServers, allLocalServers));
 			list.AddRange(CheckBridgeFilesPackage());
-			list.AddRange(CheckRegistyScriptKeys());
+			list.AddRange(CheckRegistryScriptKeys());
 
 			// Assigned once, after all checks, so listeners see one complete result per run.
 			TestElements = list;
@@ -186,12 +186,12 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 			return list;
 		}
 
-		private List<TestElement> CheckRegistyScriptKeys()
+		private List<TestElement> CheckRegistryScriptKeys()
 		{
 			List<TestElement> list = new List<TestElement>();
 
 			IList<string> scriptWellConfigured, scriptNotWellConfigured;
-			RetrieveScriptsFromRegisty(out scriptWellConfigured, out scriptNotWellConfigured);
+			RetrieveScriptsFromRegistry(out scriptWellConfigured, out scriptNotWellConfigured);
 
 			// Nothing found gives a single failure instead of two empty result lines.
 			if (!scriptWellConfigured.Any() && !scriptNotWellConfigured.Any())
@@ -211,7 +211,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 			return list;
 		}
 
-		private void RetrieveScriptsFromRegisty(out IList<string> scriptWellConfigured, out IList<string> scriptNotWellConfigured)
+		private void RetrieveScriptsFromRegistry(out IList<string> scriptWellConfigured, out IList<string> scriptNotWellConfigured)
 		{
 			scriptWellConfigured = new List<string>();
 			scriptNotWellConfigured = new List<string>();
@@ -220,10 +220,10 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 
 			// The 32-bit registry view and the native one are both scanned; a script registered in
 			// each appears twice.
-			string[] sysmteWowKeys = { @"SOFTWARE\Wow6432Node", @"SOFTWARE" };
-			foreach (string sysmteWowKey in sysmteWowKeys)
+			string[] systemWowKeys = { @"SOFTWARE\Wow6432Node", @"SOFTWARE" };
+			foreach (string systemWowKey in systemWowKeys)
 			{
-				string registryPath = Path.Combine(sysmteWowKey, localServerRegistryPath);
+				string registryPath = Path.Combine(systemWowKey, localServerRegistryPath);
 				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(registryPath))
 				{
 					if (registryKey != null)

@@ -11,7 +11,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.View
 	public partial class MainWindow
 	{
 		/// <summary>
-		/// MainWenidow instance constructor
+		/// MainWindow instance constructor
 		/// </summary>
 		public MainWindow()
 		{

@@ -106,25 +106,25 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.ViewModel
 				StringBuilder sb = new StringBuilder();
 
 				// A deferred query, evaluated again by Count, the loop and Any below.
-				var list1 = testService.TestElements.Where(t => !t.Status);
-				sb.AppendLine(string.Format("{0}: {1}", testFailed, list1.Count()));
-				foreach (TestElement element in list1)
+				var failedElements = testService.TestElements.Where(t => !t.Status);
+				sb.AppendLine(string.Format("{0}: {1}", testFailed, failedElements.Count()));
+				foreach (TestElement element in failedElements)
 				{
 					sb.AppendLine(string.Format("# {0}", element.Description));
 				}
 				// A blank line separates the failed group from the passed group.
 				sb.AppendLine();
 
-				var list2 = testService.TestElements.Where(t => t.Status);
-				sb.AppendLine(string.Format("{0}: {1}", testPassed, list2.Count()));
-				foreach (TestElement element in list2)
+				var passedElements = testService.TestElements.Where(t => t.Status);
+				sb.AppendLine(string.Format("{0}: {1}", testPassed, passedElements.Count()));
+				foreach (TestElement element in passedElements)
 				{
 					sb.AppendLine(string.Format("# {0}", element.Description));
 				}
 
 				// Any failed element makes the overall status FAIL; an empty result shows PASS.
-				this.TestElementResultStatusText = list1.Any() ? fail : pass;
-				this.TestElementResultStatusColor = list1.Any() ? Brushes.Red : Brushes.LimeGreen;
+				this.TestElementResultStatusText = failedElements.Any() ? fail : pass;
+				this.TestElementResultStatusColor = failedElements.Any() ? Brushes.Red : Brushes.LimeGreen;
 				this.TestElementResultValuesText = sb.ToString();
 			}
 		}
