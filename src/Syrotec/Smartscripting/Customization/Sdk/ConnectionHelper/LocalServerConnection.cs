@@ -48,7 +48,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
             RetrieveProcessOwnersForLocalServers(activeConnectionsData, checkServerIsAlive);
 
             log.DebugFormat("END RetrieveLocalServerConnections function: activeConnections total is {0}, local server total is {1}", activeConnectionsData.Count, activeConnectionsData.Count(s => s.IsLocalServer));
-            return activeConnectionsData.OrderBy(s => s.LocalAddressPort).OfType<IActiveConnectionData>();
+            return activeConnectionsData.OrderBy(s => s.LocalAddressPort);
         }
 
 
@@ -158,8 +158,8 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
                 {
                     if (!checkServerIsAlive)
                     {
-                        var poAddress = Utility.GetProcessOwner(localServerProcessId);
-                        if (string.IsNullOrEmpty(poAddress)) // Process is dead
+                        var processOwner = Utility.GetProcessOwner(localServerProcessId);
+                        if (string.IsNullOrEmpty(processOwner)) // Process is dead
                         {
                             return;
                         }
@@ -167,7 +167,7 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
                         {
                             if (!localServerProcessOwners.ContainsKey(localServerProcessId))
                             {
-                                localServerProcessOwners.Add(localServerProcessId, poAddress);
+                                localServerProcessOwners.Add(localServerProcessId, processOwner);
                             }
                         }
                         return;

@@ -97,17 +97,17 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
 
             // Only local server connections on the SecoWa ports are asked, and each port only
             // once.
-            var localAddressFound = activeConnections.Where(c => c.IsLocalServer && c.IsSecoWaPort).Select(s => s.LocalAddressPort).Distinct();
+            var localAddressPortsFound = activeConnections.Where(c => c.IsLocalServer && c.IsSecoWaPort).Select(s => s.LocalAddressPort).Distinct();
 
             // Ports are tried in alternating lowest and highest order, for example 5, 6, 7, 8, 9
             // becomes 5, 9, 6, 8, 7.
-            var localAddress = OrderRangeByExternal(localAddressFound);
+            var localAddressPorts = OrderRangeByExternal(localAddressPortsFound);
 
-            log.DebugFormat("Local server address ports to be called: {0}", FormatIntoString(localAddress));
+            log.DebugFormat("Local server address ports to be called: {0}", FormatIntoString(localAddressPorts));
             
             // Calls run in parallel; Stop prevents new iterations, but calls already running
             // finish, and any of them may overwrite the result.
-            Parallel.ForEach(localAddress, (port, loopState) =>
+            Parallel.ForEach(localAddressPorts, (port, loopState) =>
             {
                 var processOwner = LocalServerServiceInspector.RetrieveProcessOwnerFromLocalServer("localhost:" + port, processId);
                 if (!string.IsNullOrEmpty(processOwner))
@@ -129,36 +129,36 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ConnectionHelper
         /// <returns>The ordered list</returns>
         private static IEnumerable<int> OrderRangeByExternal(IEnumerable<int> inputList)
         {
-            var temp = new List<int>();
+            var result = new List<int>();
 
             var list = inputList.OrderBy(s => s).ToList();
 
             // Returning early keeps the loop below from reading an empty list.
             if (!list.Any())
             {
-                return temp;
+                return result;
             }
 
-            var condition = true;
+            var takeLowest = true;
 
             do
             {
-                if (condition)
+                if (takeLowest)
                 {
-                    temp.Add(list.First());
+                    result.Add(list.First());
                     list.RemoveAt(0);
                 }
                 else
                 {
-                    temp.Add(list.Last());
+                    result.Add(list.Last());
                     list.RemoveAt(list.Count() - 1);
                 }
-                condition = !condition;
+                takeLowest = !takeLowest;
             }
 
-            while (temp.Count != inputList.Count());
+            while (result.Count != inputList.Count());
 
-            return temp;
+            return result;
         }
 
         /// <summary>
