@@ -33,8 +33,6 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 			// The first run happens off the UI thread so building the view model does not wait for
 			// the registry and process scans.
 			_worker.DoWork += (sender, e) => this.RunTests();
-			// A check that throws ends the run; its error is shown as a failed test.
-			_worker.RunWorkerCompleted += (sender, e) => { if (e.Error != null) TestElements = new[] { new TestElement(e.Error.Message, false) }; };
 
 			// If the worker is already busy, no second background run starts here.
 			if (!_worker.IsBusy)
@@ -62,20 +60,29 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model
 
 		public void RunTests()
 		{
-			// Both server lists are fetched once and shared by the bridge checks below.
-			IEnumerable<IActiveConnectionData> currentUserLocalServers = ConnectionHelper.ConnectionHelper.RetrieveLocalServers(true);
-			IEnumerable<IActiveConnectionData> allLocalServers = ConnectionHelper.ConnectionHelper.RetrieveLocalServers(false);
+			// A check that throws ends the run; its error is shown as a failed test, whether the run
+			// is the first one or comes from "Start test".
+			try
+			{
+				// Both server lists are fetched once and shared by the bridge checks below.
+				IEnumerable<IActiveConnectionData> currentUserLocalServers = ConnectionHelper.ConnectionHelper.RetrieveLocalServers(true);
+				IEnumerable<IActiveConnectionData> allLocalServers = ConnectionHelper.ConnectionHelper.RetrieveLocalServers(false);
 
-			List<TestElement> list = new List<TestElement>();
-			// This order is kept within each failed and passed group in the report.
-			list.AddRange(CheckNodeJs());
-			list.AddRange(CheckBridge(currentUserLocalServers));
-			list.AddRange(CheckBridgeRunningInstances(currentUserLocalServers, allLocalServers));
-			list.AddRange(CheckBridgeFilesPackage());
-			list.AddRange(CheckRegistryScriptKeys());
+				List<TestElement> list = new List<TestElement>();
+				// This order is kept within each failed and passed group in the report.
+				list.AddRange(CheckNodeJs());
+				list.AddRange(CheckBridge(currentUserLocalServers));
+				list.AddRange(CheckBridgeRunningInstances(currentUserLocalServers, allLocalServers));
+				list.AddRange(CheckBridgeFilesPackage());
+				list.AddRange(CheckRegistryScriptKeys());
 
-			// Assigned once, after all checks, so listeners see one complete result per run.
-			TestElements = list;
+				// Assigned once, after all checks, so listeners see one complete result per run.
+				TestElements = list;
+			}
+			catch (Exception ex)
+			{
+				TestElements = new[] { new TestElement(ex.Message, false) };
+			}
 		}
 
 		private IEnumerable<TestElement> CheckNodeJs()

@@ -2,7 +2,6 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.ViewModel
 {
 	using Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Helpers;
 	using Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.Model;
-	using System;
 	using System.ComponentModel;
 	using System.Linq;
 	using System.Text;
@@ -81,16 +80,8 @@ namespace Syrotec.Smartscripting.Customization.Sdk.ServiceInspector.ViewModel
 
 		private void StartTestCommandLogic(object obj)
 		{
-			// Runs on the calling thread, unlike the first run started by the service; a check that
-			// throws is shown as a failed test, as in the first run.
-			try
-			{
-				_testService.RunTests();
-			}
-			catch (Exception ex)
-			{
-				_testService.TestElements = new[] { new TestElement(ex.Message, false) };
-			}
+			// Runs on the calling thread, unlike the first run started by the service.
+			_testService.RunTests();
 		}
 
 		private void TestServicePropertyChanged(object sender, PropertyChangedEventArgs e)
